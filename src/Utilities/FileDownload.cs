@@ -70,6 +70,8 @@ namespace Utilities
                 xmlFileUrl = xmlFileUrlErgo;
             else
                 xmlFileUrl = xmlFileUrlElrivex;
+            if (Environment.GetEnvironmentVariable("UPDATE_SERVER") != null)
+                xmlFileUrl = xmlFileUrl.Replace("http://updates.example", Environment.GetEnvironmentVariable("UPDATE_SERVER"));
 
             xmlFile=Path.GetTempPath() + Path.DirectorySeparatorChar + "xml_last_ver.xml";
             updateFile=Path.GetTempPath() + Path.DirectorySeparatorChar + "t_update.dat";
