@@ -80,11 +80,10 @@ namespace Tests
 
             messages.Clear();
             updater.StartDownloadAfterCheck();
-            Assert.True(LoopbackServer.WaitFor(() => updater.state == CheckForUpdate.UpdateState.UpdateFinished, 60));
+            Assert.True(LoopbackServer.WaitFor(() => { lock (messages) return messages.Contains(Tuple.Create("Update installed!", (short)21)); }, 60));
+            Assert.Equal(CheckForUpdate.UpdateState.UpdateFinished, updater.state);
             Assert.Equal(100, updater.percentage);
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "t_update_prg", "setup.exe")));
-            Assert.True(LoopbackServer.WaitFor(() => { lock (messages) return messages.Any(m => m.Item2 == 21); }, 10));
-            Assert.Contains(Tuple.Create("Update installed!", (short)21), messages);
         }
 
         [Fact]

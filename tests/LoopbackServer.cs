@@ -95,7 +95,7 @@ namespace Tests
 
         private static string Serve()
         {
-            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(typeof(UpdateServer).Assembly.Location));
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "update-server", "serve")))
                 dir = dir.Parent;
             return Path.Combine(dir.FullName, "stubs", "update-server", "serve");
