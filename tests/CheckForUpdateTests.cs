@@ -49,13 +49,14 @@ namespace Tests
         [InlineData(false, "last_version_PlayerElrivexWin.xml")]
         public void OnCheckAndDownloadForUpdate_ReadsTheBrandsXml_AndFindsANewVersion(bool is_ergo, string xml)
         {
+            int logged = server.Log.Length;
             CheckForUpdate updater = Updater(server.Url, "1.0.0.0", is_ergo);
             updater.OnCheckAndDownloadForUpdate();
 
             Assert.Equal(Tuple.Create("New Version available : " + UpdateServer.Version, (short)11), Outcome());
             Assert.Equal(new[] { "Checking for update.....", "XML Download completed!" }, messages.Take(2).Select(m => m.Item1));
             Assert.True(updater.new_version_available);
-            Assert.Contains("GET /apps/" + xml, server.Log);
+            Assert.True(LoopbackServer.WaitFor(() => server.Log.Substring(logged).Contains("GET /apps/" + xml), 10));
         }
 
         [Fact]
