@@ -29,8 +29,7 @@ namespace Tests
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            WaitFor(() => process.HasExited || Answers(Port), 180);
-            if (process.HasExited)
+            if (!WaitFor(() => process.HasExited || Answers(Port), 180) || process.HasExited)
                 throw new Exception("the server did not start: " + Log);
         }
 
