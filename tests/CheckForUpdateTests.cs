@@ -31,11 +31,15 @@ namespace Tests
         }
 
         [Fact]
-        public void CheckForUpdateFunction_ComparesTheServerVersion_AndFailsWithoutAServer()
+        public void CheckForUpdateFunction_ComparesTheServerVersion_KeepsTheInstaller_AndFailsWithoutAServer()
         {
             string result = null;
-            Assert.True(Updater(server.Url, "1.0.0.0").CheckForUpdateFunction(ref result));
+            CheckForUpdate updater = Updater(server.Url, "1.0.0.0");
+            Assert.True(updater.CheckForUpdateFunction(ref result));
             Assert.Equal("New Version available : " + UpdateServer.Version, result);
+            updater.StartDownloadAfterCheck();
+            Assert.Equal(Tuple.Create("Installing Update package...", (short)20), Outcome());
+            Assert.True(LoopbackServer.WaitFor(() => { lock (messages) return messages.Contains(Tuple.Create("Update installed!", (short)21)); }, 60));
 
             Assert.False(Updater(server.Url, UpdateServer.Version).CheckForUpdateFunction(ref result));
             Assert.Equal("No updated version available", result);

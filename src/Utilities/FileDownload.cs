@@ -199,6 +199,7 @@ namespace Utilities
                 else
                 {
                     result = "New Version available : "+serv_ver.ToString();
+                    new_version_msiUrl = serv_msi_url;
                     return true;
                 }
 
