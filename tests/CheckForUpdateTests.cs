@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OnCheckAndDownloadForUpdate_ReportsNoUpdate_AndAnUnreachableServer()
+        public void OnCheckAndDownloadForUpdate_ReportsNoUpdate_AnUnreachableServer_AndAnAnswerThatIsNotTheXml()
         {
             CheckForUpdate updater = Updater(server.Url, UpdateServer.Version);
             updater.OnCheckAndDownloadForUpdate();
@@ -74,6 +74,16 @@ namespace Tests
             messages.Clear();
             Updater("http://127.0.0.1:" + LoopbackServer.FreePort(), "1.0.0.0").OnCheckAndDownloadForUpdate();
             Assert.Equal(Tuple.Create("Error downloading XML!", (short)10), Outcome());
+
+            messages.Clear();
+            string apps = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "apps");
+            Directory.CreateDirectory(apps);
+            File.WriteAllText(Path.Combine(apps, "last_version_PlayerErgoWin.xml"), "<html><body>Sign in to this network</body></html>");
+            using (LoopbackServer portal = LoopbackServer.Folder(Path.GetDirectoryName(apps)))
+            {
+                Updater(portal.Url, "1.0.0.0").OnCheckAndDownloadForUpdate();
+                Assert.Equal(Tuple.Create("Error reading XML!", (short)10), Outcome());
+            }
         }
 
         [Fact]

@@ -289,7 +289,14 @@ namespace Utilities
             // if the download was successful
             if (!e.Cancelled && null == e.Error)
             {
-                ElaborateComplete();
+                try
+                {
+                    ElaborateComplete();
+                }
+                catch
+                {
+                    _wm("Error reading XML!", /* Error level */ 10);
+                }
             }
             else 
             {
