@@ -404,6 +404,7 @@ namespace Utilities
                     {
                         Thread.Sleep(1000);
                     }
+                    player.Dispose();
                     state = UpdateState.UpdateFinished;
                     _wm("Update installed!", 21);
                     Thread.Sleep(3000); //exit delay
@@ -412,6 +413,7 @@ namespace Utilities
                 {
 
                     Console.WriteLine("Errors during extraction: " + ex.Message);
+                    _wm("Errors during extraction: " + ex.Message, 10);
                 }
 
             } //else file download
@@ -482,7 +484,7 @@ namespace Utilities
                         if (DownloadProgressChanged != null)
                         {
                             DownloadProgressChangedEventArgsExt args = new DownloadProgressChangedEventArgsExt();
-                            args.BytesReceived = lenght;
+                            args.BytesReceived = progress;
                             args.ProgressPercentage = (float)((double)progress / (double)response.ContentLength) * 100;
                             DownloadProgressChanged(this, args);
                         }
