@@ -58,8 +58,7 @@ namespace Utilities
                                 (int)Environment.OSVersion.Platform == 128);
             if (actual!=null)
             {
-                System.Version myver = new System.Version(actual);
-                this.actual_ver = myver;
+                this.actual_ver = new System.Version(actual);
             }
 
             // Create the thread event.
@@ -485,7 +484,7 @@ namespace Utilities
                         {
                             DownloadProgressChangedEventArgsExt args = new DownloadProgressChangedEventArgsExt();
                             args.BytesReceived = progress;
-                            args.ProgressPercentage = (float)((double)progress / (double)response.ContentLength) * 100;
+                            args.ProgressPercentage = (float)((double)progress / response.ContentLength) * 100;
                             DownloadProgressChanged(this, args);
                         }
                     }
